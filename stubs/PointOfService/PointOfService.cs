@@ -102,10 +102,7 @@ namespace Microsoft.PointOfService
             get { return deviceEnabled; }
             set
             {
-                if (claimHolder != this)
-                {
-                    throw new PosControlException("The device is not claimed.");
-                }
+                RequireClaimed();
                 deviceEnabled = value;
             }
         }
@@ -121,10 +118,7 @@ namespace Microsoft.PointOfService
 
         public void Claim(int timeout)
         {
-            if (!isOpen)
-            {
-                throw new PosControlException("The device is not open.");
-            }
+            RequireOpen();
 
             lock (claimLock)
             {
@@ -146,19 +140,13 @@ namespace Microsoft.PointOfService
 
         public void Release()
         {
-            if (claimHolder != this)
-            {
-                throw new PosControlException("The device is not claimed.");
-            }
+            RequireClaimed();
             GiveUpClaim();
         }
 
         public void Close()
         {
-            if (!isOpen)
-            {
-                throw new PosControlException("The device is not open.");
-            }
+            RequireOpen();
             GiveUpClaim();
             isOpen = false;
         }
@@ -175,6 +163,22 @@ namespace Microsoft.PointOfService
         public void TransactionPrint(PrinterStation station, PrinterTransactionControl control)
         {
             RequireEnabled();
+        }
+
+        private void RequireOpen()
+        {
+            if (!isOpen)
+            {
+                throw new PosControlException("The device is not open.");
+            }
+        }
+
+        private void RequireClaimed()
+        {
+            if (claimHolder != this)
+            {
+                throw new PosControlException("The device is not claimed.");
+            }
         }
 
         private void RequireEnabled()
