@@ -83,6 +83,9 @@ namespace EpsonPrinterDriver
 
             try
             {
+                // Transaction mode holds the lines until the TransactionPrint with Normal at the end.
+                m_Printer.TransactionPrint(PrinterStation.Receipt, PrinterTransactionControl.Transaction);
+
                 m_Printer.PrintNormal(PrinterStation.Receipt, alignLeft + negrito + widthDouble + company + "\n");
 
                 m_Printer.PrintNormal(PrinterStation.Receipt, alignLeft + adress1 + "\n");

@@ -10,9 +10,9 @@ namespace EpsonPrinterDriver.Tests
     // printer's claim.
     public class MainTests
     {
-        private static void PrintSampleTicket(Main main)
+        private static bool PrintSampleTicket(Main main)
         {
-            main.PrintTicket("Oficina", "Rua 1", "Porto", "Portugal", "220000000", "500000000",
+            return main.PrintTicket("Oficina", "Rua 1", "Porto", "Portugal", "220000000", "500000000",
                 "a@b.pt", "Troca de ecrã", "Pronto sexta", new DateTime(2026, 12, 13, 9, 5, 0), 17, 12.5);
         }
 
@@ -49,8 +49,7 @@ namespace EpsonPrinterDriver.Tests
                 main.Connect();
                 Console.SetOut(paper);
 
-                PrintSampleTicket(main);
-
+                Assert.True(PrintSampleTicket(main));
                 Assert.Equal(42, main.m_Printer.RecLineChars);
             }
             finally

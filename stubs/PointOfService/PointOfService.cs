@@ -2,6 +2,7 @@
 // printer behind it. It holds only the members that src/Main.cs calls, written from those
 // callers. The printer's paper is Console.Out.
 using System;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 
@@ -14,7 +15,8 @@ namespace Microsoft.PointOfService
 
     public enum PrinterTransactionControl
     {
-        Normal
+        Normal,
+        Transaction
     }
 
     public class PosControlException : Exception
@@ -77,6 +79,8 @@ namespace Microsoft.PointOfService
         private int recLineChars = 42;
         private bool isOpen;
         private bool deviceEnabled;
+        // Null outside transaction mode; inside it, what PrintNormal has sent and not yet printed.
+        private StringBuilder transaction;
 
         public int[] RecLineCharsList
         {
@@ -154,15 +158,37 @@ namespace Microsoft.PointOfService
         public void PrintNormal(PrinterStation station, string data)
         {
             RequireEnabled();
-            Console.Out.Write(escapeSequence.Replace(data, ""));
+            string text = escapeSequence.Replace(data, "");
+            if (transaction != null)
+            {
+                transaction.Append(text);
+            }
+            else
+            {
+                Console.Out.Write(text);
+            }
         }
 
         /// <summary>
-        /// Ends transaction mode. Each PrintNormal prints at once, so nothing is buffered here.
+        /// Transaction starts transaction mode, where PrintNormal only buffers; Normal prints the
+        /// buffer and ends it. Each is illegal in the mode it would enter.
         /// </summary>
         public void TransactionPrint(PrinterStation station, PrinterTransactionControl control)
         {
             RequireEnabled();
+            if ((control == PrinterTransactionControl.Transaction) == (transaction != null))
+            {
+                throw new PosControlException("TransactionPrint " + control + " is illegal in this mode.");
+            }
+            if (control == PrinterTransactionControl.Transaction)
+            {
+                transaction = new StringBuilder();
+            }
+            else
+            {
+                Console.Out.Write(transaction.ToString());
+                transaction = null;
+            }
         }
 
         private void RequireOpen()
