@@ -34,7 +34,6 @@ namespace EpsonPrinterDriver
         {
             int iMakeSpacing = 0;
             string strSpace = "";
-            string ret;
 
             // A null argument throws here; the exception is swallowed and the pieces are joined
             // without padding.
@@ -53,9 +52,7 @@ namespace EpsonPrinterDriver
             {
             }
 
-            ret = strBuf + strSpace + strPrice;
-
-            return ret;
+            return strBuf + strSpace + strPrice;
         }
 
         public bool PrintTicket(
