@@ -118,7 +118,7 @@ namespace EpsonPrinterDriver
 
                 // A second supported width exists, so it is used for this block and the first
                 // width is restored right after. Later lines then print at the first width.
-                if (GetRecLineChars(ref RecLineChars) >= 2)
+                if (GetRecLineChars(ref RecLineChars) >= MAX_LINE_WIDTHS)
                 {
                     m_Printer.RecLineChars = RecLineChars[1];
                     // N resets formatting, so bold or double-wide from earlier lines does not
@@ -137,7 +137,7 @@ namespace EpsonPrinterDriver
 
                 m_Printer.PrintNormal(PrinterStation.Receipt, "Nota\n");
 
-                if (GetRecLineChars(ref RecLineChars) >= 2)
+                if (GetRecLineChars(ref RecLineChars) >= MAX_LINE_WIDTHS)
                 {
                     m_Printer.RecLineChars = RecLineChars[1];
                     m_Printer.PrintNormal(PrinterStation.Receipt, alignLeft + note + "\n");
@@ -150,7 +150,7 @@ namespace EpsonPrinterDriver
 
                 strBuffer = date.ToString("dd-MM-yyyy HH:mm") + " - " + number;
 
-                if (GetRecLineChars(ref RecLineChars) >= 2)
+                if (GetRecLineChars(ref RecLineChars) >= MAX_LINE_WIDTHS)
                 {
                     m_Printer.RecLineChars = RecLineChars[1];
                     m_Printer.PrintNormal(PrinterStation.Receipt, alignLeft + strBuffer + "\n");
